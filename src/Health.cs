@@ -56,7 +56,6 @@ public class Health : NetworkBehaviour
         if (!isServer) return;
 
         currentHealth -= amount;
-        healthText.text = currentHealth.ToString();
 
         if (currentHealth <= 0)
         {
@@ -64,6 +63,7 @@ public class Health : NetworkBehaviour
             currentHealth = 0;
             RpcDie();
         }
+        healthText.text = currentHealth.ToString();
     }
 
     void OnHealthChanged(float oldValue, float newValue)
