@@ -85,16 +85,18 @@ namespace Steamworks
 
         public static bool GetImageSize(int iImage, out uint pnWidth, out uint pnHeight)
         {
-            bool known = iImage > 0 && iImage <= images.Count;
+            bool known = Known(iImage);
             (pnWidth, pnHeight) = known ? ((uint)images[iImage - 1].width, (uint)images[iImage - 1].height) : (0u, 0u);
             return known;
         }
 
         public static bool GetImageRGBA(int iImage, byte[] pubDest, int nDestBufferSize)
         {
-            if (iImage <= 0 || iImage > images.Count || nDestBufferSize < images[iImage - 1].rgba.Length) return false;
+            if (!Known(iImage) || nDestBufferSize < images[iImage - 1].rgba.Length) return false;
             images[iImage - 1].rgba.CopyTo(pubDest, 0);
             return true;
         }
+
+        static bool Known(int iImage) => iImage > 0 && iImage <= images.Count;
     }
 }

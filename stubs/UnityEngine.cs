@@ -29,7 +29,7 @@ namespace UnityEngine
             foreach (GameObject g in objects.ToArray())
                 foreach (Behaviour b in g.components.OfType<Behaviour>().ToArray())
                 {
-                    if (!objects.Contains(g) || !g.activeInHierarchy || !b.enabled) continue;
+                    if (!g.activeInHierarchy || !b.enabled) continue;
                     if (!b.awoken) { b.awoken = true; Send(b, "Awake"); }
                     if (!b.started) { b.started = true; Send(b, "Start"); }
                     Send(b, "Update");
