@@ -192,8 +192,9 @@ public static class Example
             WeaponBase weapon = p.GetComponent<PlayerWeaponController>().weapons.FirstOrDefault(w => w.gameObject.activeSelf);
             screen.Append($"{p.name}: at {p.transform.position}, looking {controller.playerCamera.transform.forward}, ");
             screen.Append($"health {health.currentHealth} \"{((TMP_Text)Field(health, "healthText").GetValue(health)).text}\", ");
-            screen.Append(weapon == null ? "no weapon" : $"{weapon.gameObject.name} \"{weapon.ammoText.text}\"");
-            if (weapon != null && weapon.reloadUI.activeSelf) screen.Append($", reloading {weapon.reloadSlider.value:F2}/{weapon.reloadSlider.maxValue:F2}");
+            screen.Append(weapon == null ? "no weapon" : weapon.gameObject.name);
+            if (weapon != null && weapon.ammoText.gameObject.activeInHierarchy) screen.Append($" \"{weapon.ammoText.text}\"");
+            if (weapon != null && weapon.reloadUI.activeInHierarchy) screen.Append($", reloading {weapon.reloadSlider.value:F2}/{weapon.reloadSlider.maxValue:F2}");
             screen.AppendLine();
         }
         if (spawnManager != null && spawnManager.countdownText.gameObject.activeSelf)

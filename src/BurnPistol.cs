@@ -13,7 +13,7 @@ public class BurnPistol : WeaponBase
 
         if (!isLocalPlayer) return;
 
-        // This check only paces firing on the client; nextFireTime is set right after sending, so
+        // This check paces firing on the client; nextFireTime is set right after sending, so
         // holding Fire1 shoots once per fireRate seconds.
         if (Input.GetButton("Fire1") && !isReloading && currentAmmo > 0 && Time.time >= nextFireTime)
         {
@@ -25,8 +25,9 @@ public class BurnPistol : WeaponBase
     [Command]
     protected override void CmdShoot()
     {
-        // The server checks ammo again rather than relying on the client's check.
-        if (currentAmmo <= 0) return;
+        // The server checks ammo and fire rate again rather than relying on the client's check.
+        if (currentAmmo <= 0 || Time.time < nextFireTime) return;
+        nextFireTime = Time.time + fireRate;
         currentAmmo--;
 
         Ray ray = new Ray(playerCamera.transform.position, playerCamera.transform.forward);

@@ -18,9 +18,8 @@ public class Health : NetworkBehaviour
 
     void Start()
     {
-        // Runs on every instance; only the server's assignment is synchronized, clients receive
-        // its value.
-        currentHealth = maxHealth;
+        // Only the server sets it; clients keep the value they received.
+        if (isServer) currentHealth = maxHealth;
         UpdateHealthText(currentHealth);
     }
 

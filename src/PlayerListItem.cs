@@ -27,6 +27,11 @@ public class PlayerListItem : MonoBehaviour
         ImageLoaded = Callback<AvatarImageLoaded_t>.Create(OnImageLoaded);
     }
 
+    void OnDestroy(){
+        // A destroyed row stops receiving avatar events.
+        ImageLoaded?.Dispose();
+    }
+
     public void ChangeReadyState()
     {
         if (Ready)

@@ -4,11 +4,11 @@ using UnityEngine;
 public class PlayerWeaponController : NetworkBehaviour
 {
     public WeaponBase[] weapons;
-    private int currentWeaponIndex = 0;
+    [SyncVar] private int currentWeaponIndex = 0;
 
     private void Awake()
     {
-        // Every weapon starts hidden until the first RpcSwitchWeapon shows one.
+        // Every weapon starts hidden until Start or the first RpcSwitchWeapon shows one.
         foreach (WeaponBase weapon in weapons)
         {
             weapon.gameObject.SetActive(false);
@@ -17,7 +17,12 @@ public class PlayerWeaponController : NetworkBehaviour
 
     private void Start()
     {
-        if (!isLocalPlayer) return;
+        if (!isLocalPlayer)
+        {
+            // Another's player shows the weapon the server last chose, also on a late joiner.
+            weapons[currentWeaponIndex].gameObject.SetActive(true);
+            return;
+        }
         // Only the owner requests a weapon, and the server's broadcast then shows it on every
         // client.
         SwitchWeapon(0);
@@ -48,6 +53,7 @@ public class PlayerWeaponController : NetworkBehaviour
     {
         // The server drops an index outside weapons before broadcasting it.
         if (weapons == null || index < 0 || index >= weapons.Length) return;
+        currentWeaponIndex = index;
         RpcSwitchWeapon(index);
     }
 

@@ -48,23 +48,43 @@ public class SpawnManager : NetworkBehaviour
         // Only players that will get a spawn point are frozen; extra players keep moving through
         // the countdown.
         int count = Mathf.Min(allPlayers.Count, spawnPoints.Length);
+        List<NetworkIdentity> frozen = allPlayers.GetRange(0, count);
         for(int i = 0; i < count; i++){
             // Disabling the controller stops Update, so input, gravity and jumping are all frozen
             // until the countdown ends.
-            allPlayers[i].GetComponent<MultiplayerPlayerController>().enabled = false;
+            RpcSetMovement(frozen[i], false);
         }
         // Rebuilds allPlayers, so players that joined since the freeze are teleported but stay
-        // movable, and the loop at the end re-enables by the new list order.
+        // movable; the loop at the end re-enables the frozen ones.
         FindAndTeleportPlayers();
         for (int i = countdownTime; i > 0; i--)
         {
-            countdownText.text = i.ToString();
+            RpcShowCountdown(i);
             yield return new WaitForSeconds(1f);
         }
-        countdownText.gameObject.SetActive(false);
+        RpcHideCountdown();
         for(int i = 0; i < count; i++){
-            allPlayers[i].GetComponent<MultiplayerPlayerController>().enabled = true;
+            RpcSetMovement(frozen[i], true);
         }
+    }
+
+    // Movement and the countdown run on each client, so both are set there.
+    [ClientRpc]
+    private void RpcSetMovement(NetworkIdentity player, bool canMove)
+    {
+        player.GetComponent<MultiplayerPlayerController>().enabled = canMove;
+    }
+
+    [ClientRpc]
+    private void RpcShowCountdown(int seconds)
+    {
+        countdownText.text = seconds.ToString();
+    }
+
+    [ClientRpc]
+    private void RpcHideCountdown()
+    {
+        countdownText.gameObject.SetActive(false);
     }
     [Server]
     public void FindAndTeleportPlayers()

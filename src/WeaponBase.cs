@@ -18,7 +18,7 @@ public abstract class WeaponBase : NetworkBehaviour
     [Header("Ammo & Reload")]
     public int maxAmmo = 8;
     public float reloadTime = 1.8f;
-    public int currentAmmo;
+    [SyncVar] public int currentAmmo;
     public bool isReloading = false;
 
     [Header("UI")]
@@ -93,6 +93,7 @@ public abstract class WeaponBase : NetworkBehaviour
         }
 
         currentAmmo = maxAmmo;
+        CmdReload();
         isReloading = false;
 
         if (isLocalPlayer && reloadUI != null) reloadUI.SetActive(false);
@@ -101,15 +102,15 @@ public abstract class WeaponBase : NetworkBehaviour
     [Command]
     protected virtual void CmdShoot() 
     {
-        if (currentAmmo <= 0) return;
+        if (currentAmmo <= 0 || Time.time < nextFireTime) return;
+        nextFireTime = Time.time + fireRate;
+        currentAmmo--;
 
         Ray ray = new Ray(playerCamera.transform.position, playerCamera.transform.forward);
         RaycastHit hit;
         
         if (Physics.Raycast(ray, out hit, bulletRange)) 
         {
-            currentAmmo--;
-
             if (hit.collider.CompareTag("Player")) 
             { 
                 hit.collider.GetComponent<Health>().TakeDamage(bulletDamage);
@@ -121,6 +122,12 @@ public abstract class WeaponBase : NetworkBehaviour
         {
             RpcSpawnBulletEffect(ray.GetPoint(bulletRange), false);
         }
+    }
+
+    [Command]
+    protected virtual void CmdReload()
+    {
+        currentAmmo = maxAmmo;
     }
 
     [ClientRpc]

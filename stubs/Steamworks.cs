@@ -22,12 +22,15 @@ namespace Steamworks
     public class Callback<T>
     {
         internal static readonly List<Action<T>> handlers = new List<Action<T>>();
+        Action<T> func;
 
         public static Callback<T> Create(Action<T> func)
         {
             handlers.Add(func);
-            return new Callback<T>();
+            return new Callback<T> { func = func };
         }
+
+        public void Dispose() => handlers.Remove(func);
     }
 
     public static class SteamAPI

@@ -20,7 +20,8 @@ namespace UnityEngine
         internal static Action afterUpdate;
 
         // Time advances; every enabled Behaviour of every active object, in creation order, gets
-        // Awake and Start once, then Update; then coroutines resume and delayed Destroys run out.
+        // Awake and Start once, then Update; then coroutines resume and delayed Destroys run out,
+        // calling OnDestroy.
         public static void Frame()
         {
             Time.Advance();
@@ -52,7 +53,8 @@ namespace UnityEngine
 
         internal static void Remove(GameObject g)
         {
-            objects.Remove(g);
+            if (objects.Remove(g))
+                foreach (Behaviour b in g.components.OfType<Behaviour>().Where(b => b.awoken)) Send(b, "OnDestroy");
             coroutines.RemoveAll(c => c.owner.gameObject == g);
             foreach (Transform child in g.transform.children.ToArray()) Remove(child.gameObject);
         }

@@ -86,10 +86,10 @@ public class JobTests
     }
 
     [Fact]
-    public void Firing_AMissSpendsNoPistolAmmoButABurnPistolOne()
+    public void Firing_AMissSpendsAmmoOfEitherPistol()
     {
         Duel(false, "1 Fire1", "21");
-        Assert.Equal(8, Weapon(0).currentAmmo);
+        Assert.Equal(7, Weapon(0).currentAmmo);
         Assert.Equal(109.94f, Named("BulletTrail(Clone)").Single().transform.position.z, 2);
         Then("1 Alpha2", "1 Fire1");
         Assert.Equal(7, Weapon(1).currentAmmo);
@@ -161,7 +161,7 @@ public class JobTests
     {
         Duel(true);
         Assert.True(Weapon(0).gameObject.activeSelf);
-        Assert.All(Of<PlayerWeaponController>(Remote).weapons, w => Assert.False(w.gameObject.activeSelf));
+        Assert.True(Of<PlayerWeaponController>(Remote).weapons[0].gameObject.activeSelf);
         Then("1 Alpha2");
         Assert.False(Weapon(0).gameObject.activeSelf);
         Assert.True(Weapon(1).gameObject.activeSelf);
