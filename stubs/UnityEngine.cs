@@ -336,17 +336,14 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        byte[] data;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
             this.width = width;
             this.height = height;
         }
 
-        public void LoadRawTextureData(byte[] data) => this.data = data;
-
-        // Uploads to the graphics card in Unity; nothing is rendered here.
+        // Fill and upload the pixels in Unity; nothing is rendered here.
+        public void LoadRawTextureData(byte[] data) { }
         public void Apply() { }
     }
 
